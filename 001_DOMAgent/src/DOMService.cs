@@ -12,7 +12,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Web;
 
-namespace DOMAgent
+namespace DOMAgent.Service
 {
     public class DOMService
     {

@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.IO;
 using System.Diagnostics;
-using DOMAgent.Properties;
 using System.Windows.Forms;
 using System.Threading;
 

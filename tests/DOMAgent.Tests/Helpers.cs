@@ -1,0 +1,107 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DOMAgent;
+
+namespace DOMAgent.Tests
+{
+    static class Helpers
+    {
+        public static string root = findRoot();
+
+        static string findRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "DOMAgent.slnx")))
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return dir;
+        }
+
+        public static int freePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public static string post(string url, string body)
+        {
+            ServicePointManager.ServerCertificateValidationCallback = (a, b, c, d) => true;
+            using (WebClient wc = new WebClient())
+            {
+                wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                return wc.UploadString(url, body);
+            }
+        }
+
+        public static string get(string url)
+        {
+            using (WebClient wc = new WebClient())
+                return wc.DownloadString(url);
+        }
+
+        public static string startAgent(bool isSecure = false, string pfx = null)
+        {
+            int port = freePort();
+            DOMAgentHttpServer server = new DOMAgentHttpServer(port, isSecure);
+            if (isSecure)
+                server.serverCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(pfx, "<certificate-password>");
+            new Thread(server.listen) { IsBackground = true }.Start();
+            Thread.Sleep(300);
+            return (isSecure ? "https" : "http") + "://127.0.0.1:" + port + "/";
+        }
+
+        public static Process start(string file, string args, string dir)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(file, args);
+            psi.WorkingDirectory = dir;
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.RedirectStandardError = true;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Process p = Process.Start(psi);
+            p.OutputDataReceived += (s, e) => { };
+            p.ErrorDataReceived += (s, e) => { };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            return p;
+        }
+
+        public static void run(string file, string args, string dir)
+        {
+            Process p = start(file, args, dir);
+            p.WaitForExit();
+        }
+
+        public static string tempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "domtest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static string installFolder(string binName)
+        {
+            string dir = tempDir();
+            foreach (string f in Directory.GetFiles(Path.Combine(root, "bin", binName)))
+                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            return dir;
+        }
+
+        public static bool waitFor(Func<bool> done, int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < end)
+            {
+                try { if (done()) return true; } catch (Exception) { }
+                Thread.Sleep(250);
+            }
+            return false;
+        }
+    }
+}
