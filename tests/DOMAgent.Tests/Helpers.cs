@@ -93,6 +93,13 @@ namespace DOMAgent.Tests
             return dir;
         }
 
+        public static Process startStub(string script, string args, int port)
+        {
+            Process p = start("python3", Path.Combine("stubs", script) + " " + port + " " + args, root);
+            waitFor(() => { new TcpClient("127.0.0.1", port).Close(); return true; }, 20);
+            return p;
+        }
+
         public static bool waitFor(Func<bool> done, int seconds)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
