@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -7,23 +6,16 @@ namespace DOMAgent.Tests
 {
     public class DOMBoxTests : IDisposable
     {
-        string agent = Helpers.startAgent();
-        int boxPort = Helpers.freePort();
-        Process box;
-
-        public DOMBoxTests()
-        {
-            box = Helpers.startStub("dombox.py", "stubs/dombox.json admin secret", boxPort);
-        }
+        Stubs stubs = new Stubs();
 
         public void Dispose()
         {
-            box.Kill();
+            stubs.Dispose();
         }
 
         string act(string action, string callData = "", string password = "secret")
         {
-            string answer = Helpers.post(agent, "_controller=DOMController&_action=" + action + "&_bridgeDetails[ip]=127.0.0.1:" + boxPort
+            string answer = Helpers.post(stubs.agent, "_controller=DOMController&_action=" + action + "&_bridgeDetails[ip]=127.0.0.1:" + stubs.boxPort
                 + "&_bridgeDetails[username]=admin&_bridgeDetails[password]=" + password + callData);
             return JObject.Parse(answer)["data"].ToString();
         }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using DOMAgent;
 
@@ -56,7 +57,7 @@ namespace DOMAgent.Tests
             return (isSecure ? "https" : "http") + "://127.0.0.1:" + port + "/";
         }
 
-        public static Process start(string file, string args, string dir)
+        public static Process start(string file, string args, string dir, StringBuilder output = null)
         {
             ProcessStartInfo psi = new ProcessStartInfo(file, args);
             psi.WorkingDirectory = dir;
@@ -65,7 +66,7 @@ namespace DOMAgent.Tests
             psi.RedirectStandardError = true;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             Process p = Process.Start(psi);
-            p.OutputDataReceived += (s, e) => { };
+            p.OutputDataReceived += (s, e) => { if (output != null) lock (output) output.AppendLine(e.Data); };
             p.ErrorDataReceived += (s, e) => { };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
@@ -93,9 +94,9 @@ namespace DOMAgent.Tests
             return dir;
         }
 
-        public static Process startStub(string script, string args, int port)
+        public static Process startStub(string script, string args, int port, StringBuilder output = null)
         {
-            Process p = start("python3", Path.Combine("stubs", script) + " " + port + " " + args, root);
+            Process p = start("python3", Path.Combine("stubs", script) + " " + port + " " + args, root, output);
             waitFor(() => { new TcpClient("127.0.0.1", port).Close(); return true; }, 20);
             return p;
         }
@@ -109,6 +110,35 @@ namespace DOMAgent.Tests
                 Thread.Sleep(250);
             }
             return false;
+        }
+    }
+
+    class Stubs : IDisposable
+    {
+        public string agent = Helpers.startAgent();
+        public int boxPort = Helpers.freePort(), webPort = Helpers.freePort();
+        public StringBuilder webOutput = new StringBuilder();
+        public string apiUrl;
+        Process box, web;
+
+        public Stubs(string webArgs = "")
+        {
+            box = Helpers.startStub("dombox.py", "stubs/dombox.json admin secret", boxPort);
+            string seed = Path.Combine(Helpers.tempDir(), "webserver.json");
+            File.WriteAllText(seed, File.ReadAllText(Path.Combine(Helpers.root, "stubs", "webserver.json")).Replace("127.0.0.1:8443", "127.0.0.1:" + boxPort));
+            web = Helpers.startStub("webserver.py", seed + webArgs, webPort, webOutput);
+            apiUrl = "http://127.0.0.1:" + webPort + "/api/";
+        }
+
+        public string fetchEventsUrl(string scd_code = "SCD1")
+        {
+            return agent + "?_action=FetchEvents&company_name=Acme&location_id=12&scd_code=" + scd_code + "&api_url=" + apiUrl;
+        }
+
+        public void Dispose()
+        {
+            box.Kill();
+            web.Kill();
         }
     }
 }
