@@ -3,12 +3,14 @@
 # saveState call (getDevicesForLocationDom, savelogs.php, savelasteventsinfodom.php,
 # savestatedom.php). Plain HTTP on 127.0.0.1; state in memory, loaded from a JSON seed
 # (stubs/webserver.json is the plain one). Each save is printed on the output.
-# Usage: python3 webserver.py PORT SEED.json
-import hashlib, json, sys, threading
+# With UPDATES, it also serves that folder's files (latest.txt, VERSION.zip) at
+# /updates/domagent/FILE, also to a proxy request (DOMUpdate reaches it through http_proxy).
+# Usage: python3 webserver.py PORT SEED.json [UPDATES]
+import hashlib, json, os, sys, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs
 
-port, seed = int(sys.argv[1]), sys.argv[2]
+port, seed, updates = int(sys.argv[1]), sys.argv[2], (sys.argv[3:] or [None])[0]
 with open(seed) as f:
     state = json.load(f)
 lock = threading.Lock()
@@ -59,7 +61,7 @@ def save(name, q, form):
 
 class Handler(BaseHTTPRequestHandler):
     def reply(self, text):
-        out = (text or "").encode()
+        out = text.encode() if isinstance(text, str) else text or b""
         self.send_response(404 if text is None else 200)
         self.send_header("Content-Type", "text/html")
         self.send_header("Content-Length", str(len(out)))
@@ -67,7 +69,13 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(out)
 
     def do_GET(self):
-        parts = urlsplit(self.path).path.split("/")
+        path = urlsplit(self.path).path
+        parts = path.split("/")
+        if updates and path.startswith("/updates/domagent/"):
+            file = os.path.join(updates, os.path.basename(path))
+            if os.path.isfile(file):
+                with open(file, "rb") as f:
+                    return self.reply(f.read())
         if len(parts) >= 3 and parts[-3] == "getDevicesForLocationDom":
             with lock:
                 return self.reply(devices_for_location(parts[-2], parts[-1]))

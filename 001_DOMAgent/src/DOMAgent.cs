@@ -196,7 +196,7 @@ namespace DOMAgent
                 var proc1 = new ProcessStartInfo();
                 proc1.CreateNoWindow = false;
                 proc1.UseShellExecute = true;
-                proc1.FileName = @"C:\TorreDex\DOMAgent\DOMUpdate.exe";
+                proc1.FileName = Path.Combine(Application.StartupPath, "DOMUpdate.exe");
                 proc1.WindowStyle = ProcessWindowStyle.Normal;
                 proc1.Arguments = "";
 
@@ -232,7 +232,7 @@ namespace DOMAgent
         {
             StreamWriter log;
 
-            log = File.AppendText(@"C:\TorreDex\DOMAgent\DOMAgent-log.txt");
+            log = File.AppendText(Path.Combine(Application.StartupPath, "DOMAgent-log.txt"));
             log.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text);
             log.Close();
         }

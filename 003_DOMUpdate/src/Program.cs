@@ -18,7 +18,7 @@ namespace DOMUpdate
         static string updatesLatestVersion = "";
         static string updatesVersionFile = "version.txt";
         static string updatesUrl = "http://elbetra.com/updates/domagent/";
-        static string path = @"C:\ElbeTraTorvinix\DOMAgent\";
+        static string path = AppDomain.CurrentDomain.BaseDirectory;
         static string logFileName = "DOMUpdate-log.txt";
         static string clientName = "DOMAgentServiceClient.exe";
         static string updaterOriginalName = "DOMUpdate.exe";

@@ -25,12 +25,12 @@ namespace DOMAgentService
             //set the privileges
             processInstaller.Account = ServiceAccount.LocalSystem;
 
-            serviceInstaller.DisplayName = "Northwind DOMAgent Service";
+            serviceInstaller.DisplayName = "LORRITOR DOMAgent Service";
             serviceInstaller.StartType = ServiceStartMode.Automatic;
 
-            // Must equal the name passed to ServiceController in AfterInstall, or the automatic
-            // start after install fails.
-            serviceInstaller.ServiceName = "Northwind DOMAgent Service";
+            // Must equal the name passed to ServiceController in AfterInstall and the name that
+            // DOMUpdate stops and restarts, or the start after install and the update fail.
+            serviceInstaller.ServiceName = "LORRITOR DOMAgent Service";
 
             this.Installers.Add(processInstaller);
             this.Installers.Add(serviceInstaller);
@@ -39,7 +39,7 @@ namespace DOMAgentService
 
         private void ServiceInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
-            using (var sc = new ServiceController("Northwind DOMAgent Service"))
+            using (var sc = new ServiceController("LORRITOR DOMAgent Service"))
             {
                 sc.Start();
             }
@@ -60,10 +60,10 @@ namespace DOMAgentService
     class Program : ServiceBase
     {
         /// <summary>
-        /// Doubles every backslash, so a startup path such as C:\Svc becomes C:\\Svc\\ before
-        /// DOMAgent.exe is appended.
+        /// The service's own folder and a separator, so that DOMAgent.exe beside the service is
+        /// started by a path that its runtime also reads its own folder from.
         /// </summary>
-        private string exe_path = (System.Windows.Forms.Application.StartupPath + @"\").Replace(@"\", @"\\");
+        private string exe_path = System.Windows.Forms.Application.StartupPath + Path.DirectorySeparatorChar;
 
         public static void Main(string[] args)
         {

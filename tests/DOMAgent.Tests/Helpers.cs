@@ -57,7 +57,7 @@ namespace DOMAgent.Tests
             return (isSecure ? "https" : "http") + "://127.0.0.1:" + port + "/";
         }
 
-        public static Process start(string file, string args, string dir, StringBuilder output = null)
+        public static Process start(string file, string args, string dir, StringBuilder output = null, params string[] env)
         {
             ProcessStartInfo psi = new ProcessStartInfo(file, args);
             psi.WorkingDirectory = dir;
@@ -65,6 +65,9 @@ namespace DOMAgent.Tests
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:1";
+            foreach (string pair in env)
+                psi.EnvironmentVariables[pair.Split('=')[0]] = pair.Substring(pair.IndexOf('=') + 1);
             Process p = Process.Start(psi);
             p.OutputDataReceived += (s, e) => { if (output != null) lock (output) output.AppendLine(e.Data); };
             p.ErrorDataReceived += (s, e) => { };
@@ -73,9 +76,9 @@ namespace DOMAgent.Tests
             return p;
         }
 
-        public static void run(string file, string args, string dir)
+        public static void run(string file, string args, string dir, params string[] env)
         {
-            Process p = start(file, args, dir);
+            Process p = start(file, args, dir, null, env);
             p.WaitForExit();
         }
 

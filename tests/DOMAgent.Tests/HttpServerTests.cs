@@ -4,6 +4,7 @@ using Xunit;
 
 namespace DOMAgent.Tests
 {
+    [Collection("DOMAgent.exe")]
     public class HttpServerTests
     {
         const string notImplemented = "{\"ok\":true,\"data\":\"ERROR: Not implemented for DOM\",\"err\":null}";
