@@ -124,12 +124,12 @@ namespace DOMAgent.Tests
         public string apiUrl;
         Process box, web;
 
-        public Stubs(string webArgs = "")
+        public Stubs()
         {
             box = Helpers.startStub("dombox.py", "stubs/dombox.json admin secret", boxPort);
             string seed = Path.Combine(Helpers.tempDir(), "webserver.json");
             File.WriteAllText(seed, File.ReadAllText(Path.Combine(Helpers.root, "stubs", "webserver.json")).Replace("127.0.0.1:8443", "127.0.0.1:" + boxPort));
-            web = Helpers.startStub("webserver.py", seed + webArgs, webPort, webOutput);
+            web = Helpers.startStub("webserver.py", seed, webPort, webOutput);
             apiUrl = "http://127.0.0.1:" + webPort + "/api/";
         }
 
