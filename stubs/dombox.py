@@ -30,8 +30,8 @@ def refuse(reason):
     return {"success": False, "error-reason": reason}
 
 
-def slot(parts, count):
-    n = int(parts) if parts.isdigit() else -1
+def slot(text, count):
+    n = int(text) if text.isdigit() else -1
     return n if n < count else -1
 
 

@@ -49,8 +49,6 @@ namespace DOMAgent
                 try
                 {
                     string[] request = readLine().Split(' ');
-                    if (request.Length < 3)
-                        throw new Exception("Invalid http request line");
                     http_url = request[1];
                     int contentLength = 0;
                     string line;
