@@ -92,14 +92,15 @@ namespace DOMAgent
 
         public void writeSuccess(string contentType, int length)
         {
-            writeHeaders("200 OK", contentType, length);
+            // no Content-Length: callers count characters, the body is sent in UTF-8 and ends when the connection closes
+            writeHeaders("200 OK", contentType, -1);
         }
 
         private void writeHeaders(string status, string contentType, int length)
         {
             outputStream.WriteLine("HTTP/1.0 " + status);
             outputStream.WriteLine("Content-Type: " + contentType);
-            outputStream.WriteLine("Content-Length: " + length);
+            if (length >= 0) outputStream.WriteLine("Content-Length: " + length);
             outputStream.WriteLine("Access-Control-Allow-Origin: *");
             outputStream.WriteLine("Connection: close");
             outputStream.WriteLine("");

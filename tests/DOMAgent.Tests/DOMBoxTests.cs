@@ -26,8 +26,8 @@ namespace DOMAgent.Tests
             Assert.Equal("", act("SearchDevice_ByIP2"));
             Assert.Equal("dombox^^127.0.0.1^^DB000001^^DB000001|guardian^^^^L0000001^^DB000001|guardian^^^^L0000002^^DB000001", act("SearchDevice_InLAN"));
             Assert.Equal("^^^^0^^Front door", act("Device_GetIPInfo", "&_callData[DID]=L0000001"));
-            Assert.Equal("", act("Device_SetName", "&_callData[DID]=L0000001&_callData[name]=Main door"));
-            Assert.Equal("^^^^0^^Main door", act("Device_GetIPInfo", "&_callData[DID]=L0000001"));
+            Assert.Equal("", act("Device_SetName", "&_callData[DID]=L0000001&_callData[name]=T%C3%BCr S%C3%BCd"));
+            Assert.Equal("^^^^0^^Tür Süd", act("Device_GetIPInfo", "&_callData[DID]=L0000001"));
             Assert.Equal("online*****42*****office", act("GetState", "&_callData[DID]=L0000002"));
             Assert.Equal("", act("WakeUp", "&_callData[DID]=L0000002"));
         }

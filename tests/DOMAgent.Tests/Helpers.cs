@@ -36,7 +36,11 @@ namespace DOMAgent.Tests
             using (WebClient wc = new WebClient())
             {
                 wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                return wc.UploadString(url, body);
+                string answer = wc.UploadString(url, body);
+                // Mono's WebClient reads to the end; browsers and .NET's WebClient stop at Content-Length bytes
+                string length = wc.ResponseHeaders[HttpResponseHeader.ContentLength];
+                if (length != null) answer = Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(answer), 0, Convert.ToInt32(length));
+                return answer;
             }
         }
 
