@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using DOMAgent;
 
 namespace DOMAgent.Tests
 {
@@ -74,7 +73,6 @@ namespace DOMAgent.Tests
                 psi.EnvironmentVariables[pair.Split('=')[0]] = pair.Substring(pair.IndexOf('=') + 1);
             Process p = Process.Start(psi);
             p.OutputDataReceived += (s, e) => { if (output != null) lock (output) output.AppendLine(e.Data); };
-            p.ErrorDataReceived += (s, e) => { };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
             return p;
