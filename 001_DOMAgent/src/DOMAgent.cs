@@ -141,6 +141,7 @@ namespace DOMAgent
                 {
                     TextReader tr = new StreamReader((Application.StartupPath + "\\").Replace("\\", "\\\\") + "settings.ini");
                     var datasplit1 = tr.ReadLine().Split(' ');
+                    tr.Close();
                     port = datasplit1[0];
                     protocol = datasplit1[1];
 
@@ -158,7 +159,7 @@ namespace DOMAgent
                 string root = AppDomain.CurrentDomain.BaseDirectory + "server.pfx";
                 DOMAgentHttpServer httpServer = new DOMAgentHttpServer(Convert.ToInt32(port), isSecure);
                 if (isSecure)
-                    httpServer.serverCertificate = new X509Certificate2(root, "<certificate-password>");
+                    httpServer.serverCertificate = new X509Certificate2(root, System.Configuration.ConfigurationManager.AppSettings["certificatePassword"]);
                 Thread thread = new Thread(new ThreadStart(httpServer.listen));
                 thread.Start();
             } catch (Exception ex) {

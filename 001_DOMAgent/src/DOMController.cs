@@ -224,7 +224,7 @@ namespace DOMAgent
                 parameters["user_id"] = parameters["userID"];
                 parameter += this.DOMService.deleteTag(parameters);  // DELETE USER BY ID
 
-                return "";
+                return parameter.ToUpper().IndexOf("ERROR") >= 0 ? parameter : "";
             }
             catch (Exception e)
             {
@@ -249,7 +249,7 @@ namespace DOMAgent
           
                 refuzResponse = this.DOMService.addTagPermission(parameters);
 
-                int errorCode = refuzResponse.IndexOf("error");
+                int errorCode = refuzResponse.ToUpper().IndexOf("ERROR");
 
                 refuzResponse = errorCode >= 0 ? refuzResponse : "";
 
@@ -396,8 +396,7 @@ namespace DOMAgent
 
                     int hours = 2;
                     int toto = 0;
-                    int.TryParse(parameters["timezoneOffset"], out toto);
-                    if (toto > 0) {
+                    if (int.TryParse(parameters["timezoneOffset"], out toto)) {
                         hours = toto / 3600;
                     }
 
@@ -552,8 +551,7 @@ namespace DOMAgent
                     TimeZone curTimeZone = TimeZone.CurrentTimeZone;
                     int hours = 2;
                     int toto = 0;
-                    int.TryParse(parameters["timezoneOffset"], out toto);
-                    if (toto > 0)
+                    if (int.TryParse(parameters["timezoneOffset"], out toto))
                     {
                         hours = toto / 3600;
                     }
@@ -636,7 +634,7 @@ namespace DOMAgent
 
                 refuzResponse = this.DOMService.setName(parameters);
 
-                int errorCode = refuzResponse.IndexOf("ERROR");
+                int errorCode = refuzResponse.ToUpper().IndexOf("ERROR");
 
                 refuzResponse = errorCode >= 0 ? refuzResponse : "";
 
@@ -666,7 +664,7 @@ namespace DOMAgent
                 {
                     result += result != "" ? "|" : "";
                     result += item["product"];
-                    result += "^^" + (!string.IsNullOrEmpty("network-ip") ? item["details"]["network-ip"] : "");
+                    result += "^^" + (item["details"] != null ? item["details"]["network-ip"] : "");
                     result += "^^" + item["id"];
                     result += "^^" + (item["parent-id"].ToString() == "" ? DomboxID : item["parent-id"]);
                     i++;
@@ -814,7 +812,7 @@ namespace DOMAgent
 
                     if (respEventsFromLastCall2.Count() == 0)
                     {
-                        if (lastEventId != parameters["last_event_sequence"])
+                        if (lastEventId != "" && lastEventId != parameters["last_event_sequence"])
                         {
 
                             for (int u = int.Parse(parameters["last_event_sequence"]) + 1; u <= int.Parse(lastEventId); u++)
@@ -882,6 +880,7 @@ namespace DOMAgent
         {
             string getState_result = GetState(parameters);
             string[] data = getState_result.Split(new string[] { "*****" }, StringSplitOptions.None);
+            if (data.Length < 3) return getState_result;
 
 
             string hashedState;
@@ -923,8 +922,7 @@ namespace DOMAgent
                 TimeZone curTimeZone = TimeZone.CurrentTimeZone;
                 int hours = 2;
                 int toto = 0;
-                int.TryParse(parameters["timezone_offset"], out toto);
-                if (toto > 0)
+                if (int.TryParse(parameters["timezone_offset"], out toto))
                 {
                     hours = toto / 3600;
                 }

@@ -552,8 +552,9 @@ namespace DOMAgent.Service
             Console.WriteLine(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " : " + url);
             Console.WriteLine(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " : " + objectPOST);
 
-            ServicePointManager.ServerCertificateValidationCallback = (p1, p2, p3, p4) => true;
             WebRequest request = WebRequest.Create(url);
+            // the box answers at its LAN address with its own certificate: taken for this call alone
+            ((HttpWebRequest)request).ServerCertificateValidationCallback = (p1, p2, p3, p4) => true;
             CredentialCache credentialCache = new CredentialCache();
             credentialCache.Add(new Uri("https://" + ip + "/"), "Basic", new NetworkCredential(user, password));
             request.Credentials = credentialCache;

@@ -37,6 +37,7 @@ namespace DOMAgent.Tests
         {
             Assert.Equal("", act("Device_WriteTime", "&_callData[DID]=L0000001&_callData[theTime]=2026-01-02 03:04:00"));
             Assert.StartsWith("02-01-2026 04:04:", act("Device_ReadTime", "&_callData[DID]=L0000001&_callData[timezoneOffset]=3600"));
+            Assert.StartsWith("02-01-2026 03:04:", act("Device_ReadTime", "&_callData[DID]=L0000001&_callData[timezoneOffset]=0"));
         }
 
         [Fact]
@@ -83,6 +84,10 @@ namespace DOMAgent.Tests
         {
             Assert.Equal("ERROR : GetState Exception:The remote server returned an error: (401) Unauthorized.", act("GetState", "&_callData[DID]=L0000002", "wrong"));
             Assert.StartsWith("ERROR User_Clear EXCEPTION: Value cannot be null.", act("User_Clear", "&_callData[DID]=L0000001"));
+            Assert.Contains("unknown device", act("User_Clear", "&_callData[DID]=L0000009&_callData[user_id]=30"));
+            Assert.Contains("unknown device", act("Device_SetName", "&_callData[DID]=L0000009&_callData[name]=Gate"));
+            Assert.StartsWith("ERROR : Cannot delete User", act("AllDevices_AddTemplate", "&_callData[deviceslist]=L0000001&_callData[userID]=5000"
+                + "&_callData[cardID]=AABBCCDD&_callData[cardCustom]=0***0***09&_callData[sd]=2026-01-01&_callData[ed]=2027-01-01&_callData[accessGroup]=2"));
             Assert.Equal("{\"success\":false,\"error-reason\":\"TS id should be max 24\"}",
                 act("Device_Add_AG_TS", "&_callData[deviceID]=L0000001&_callData[ts_id]=30&_callData[tsDetails]=1^8:0-12:30^3"));
         }

@@ -28,6 +28,16 @@ namespace DOMAgent.Tests
         }
 
         [Fact]
+        public void ALockWithNoEventsOrStateYetDoesNotStopTheOthers()
+        {
+            using (Stubs stubs = new Stubs(seed => seed.Replace("\"L0000001\": [", "\"L0000009\": [").Replace("\"state\": {\"status\": \"online\", \"battery-level\": 87}, ", "")))
+            {
+                string data = JObject.Parse(Helpers.get(stubs.fetchEventsUrl()))["data"].ToString();
+                Assert.Equal("\n\rFor device - L0000001 there are NO EVENTS.\n\rFor device - L0000002 were sent 2 events, last event time : 2026-12-03 12:31:00", data);
+            }
+        }
+
+        [Fact]
         public void LogCollectionServiceLogsTheAgentsAnswer()
         {
             using (Stubs stubs = new Stubs())

@@ -126,9 +126,11 @@ namespace DOMAgent.Tests
         public string apiUrl;
         Process box, web;
 
-        public Stubs()
+        public Stubs(Func<string, string> boxSeed = null)
         {
-            box = Helpers.startStub("dombox.py", "stubs/dombox.json admin secret", boxPort);
+            string boxJson = Path.Combine(Helpers.tempDir(), "dombox.json");
+            File.WriteAllText(boxJson, (boxSeed ?? (s => s))(File.ReadAllText(Path.Combine(Helpers.root, "stubs", "dombox.json"))));
+            box = Helpers.startStub("dombox.py", boxJson + " admin secret", boxPort);
             string seed = Path.Combine(Helpers.tempDir(), "webserver.json");
             File.WriteAllText(seed, File.ReadAllText(Path.Combine(Helpers.root, "stubs", "webserver.json")).Replace("127.0.0.1:8443", "127.0.0.1:" + boxPort));
             web = Helpers.startStub("webserver.py", seed, webPort, webOutput);
