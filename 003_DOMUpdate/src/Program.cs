@@ -86,11 +86,13 @@ namespace DOMUpdate
                             else
                             {
                                 Program.logMe(messageError);
+                                startService(); startDOMAgent(); startDOMAgentServiceClient();
                             }
                         }
                         else
                         {
                             Program.logMe(messageError);
+                            startService(); startDOMAgent(); startDOMAgentServiceClient();
                         }
                     }
                     else
@@ -149,15 +151,15 @@ namespace DOMUpdate
                 string currentVersion = "";
                 if (File.Exists(path + updatesVersionFile))
                 {
-                    currentVersion = System.IO.File.ReadAllText(path + updatesVersionFile);
+                    currentVersion = System.IO.File.ReadAllText(path + updatesVersionFile).Trim();
                 }
                 Program.logMe("currentVersion = " + currentVersion);
                 // gets latest available version
                 WebClient client = new WebClient();
-                string latestVersion = client.DownloadString(updatesUrl + updatesLatestFile);
+                string latestVersion = client.DownloadString(updatesUrl + updatesLatestFile).Trim();
                 Program.logMe("latestVersion = " + latestVersion);
                 // compares
-                if ((currentVersion == "") || (String.Compare(currentVersion, latestVersion) < 0))
+                if ((currentVersion == "") || (new Version(currentVersion) < new Version(latestVersion)))
                 {
                     // current is empty or older than latest
                     updatesLatestVersion = latestVersion;
@@ -194,7 +196,7 @@ namespace DOMUpdate
                         sc.Refresh();
                         retries--;
                     }
-                    if (retries == 0)
+                    if (sc.Status != ServiceControllerStatus.Stopped)
                     {
                         Program.logMe("LORRITOR DOMAgent Service could not be stopped");
                         return false;
@@ -217,7 +219,7 @@ namespace DOMUpdate
                 Process[] workersDOMAgent = Process.GetProcessesByName("DOMAgent");
                 if(workersDOMAgent.Length>0)
                 {
-                    workersDOMAgent[0].Kill();
+                    foreach (Process worker in workersDOMAgent) { worker.Kill(); worker.WaitForExit(); }
                     wasRunningAgent = true;
                     Program.logMe("Stopped DOMAgent.exe");
                 }
@@ -242,7 +244,7 @@ namespace DOMUpdate
                 if (workersDOMAgentServiceClient.Length > 0)
                 {
                     wasRunningClient = true;
-                    workersDOMAgentServiceClient[0].Kill();
+                    foreach (Process worker in workersDOMAgentServiceClient) { worker.Kill(); worker.WaitForExit(); }
                     Program.logMe("Stopped DOMAgentServiceClient.exe");
                 }
                 else
@@ -339,7 +341,7 @@ namespace DOMUpdate
                         sc.Refresh();
                         retries--;
                     }
-                    if (retries == 0)
+                    if (sc.Status != ServiceControllerStatus.Running)
                     {
                         Program.logMe("LORRITOR DOMAgent Service could not be started");
                         return false;

@@ -51,6 +51,14 @@ namespace DOMAgent.Tests
 
                 Helpers.run("mono", "DOMUpdate.exe", dir, proxy, tmpdir);
                 Assert.Contains("NO NEED FOR UPDATE", waitForLog(dir, "NO NEED FOR UPDATE"));
+
+                // a newer version whose archive is missing: the stopped service is started again
+                File.WriteAllText(Path.Combine(updates, "latest.txt"), "3.0");
+                File.Delete(Path.Combine(dir, "DOMUpdate-log.txt"));
+                Helpers.run("mono", "DOMUpdate.exe", dir, proxy, tmpdir);
+                log = waitForLog(dir, "Restarted LORRITOR DOMAgent Service");
+                Assert.Contains("(404) Not Found", log);
+                Assert.Equal("Running", serviceState("LORRITOR DOMAgent Service"));
             }
             finally { web.Kill(); }
         }
