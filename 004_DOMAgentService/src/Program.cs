@@ -94,13 +94,14 @@ namespace DOMAgentService
         }
         protected override void OnStop()
         {
-            // Kills only the last instance this service started or restarted; this.process is
-            // reassigned on each restart by the worker loop.
-            this.process.Kill();
             this.serviceStarted = false;
             // Clearing serviceStarted ends the loop only after the current Sleep, so the join may
             // wait up to 10 seconds; the two-minute cap bounds how long stop can block.
             this.workerThread.Join(new TimeSpan(0, 2, 0));
+            // Kills only the last instance this service started or restarted; this.process is
+            // reassigned on each restart by the worker loop, which has ended by now. It may
+            // have exited already.
+            try { this.process.Kill(); } catch (InvalidOperationException) { }
         }
 
         private void WorkerFunction()

@@ -114,10 +114,15 @@ namespace DOMAgent.Tests
                 Helpers.run("pkill", "-9 -f " + dir + "/DOMAgent.exe", dir);
                 Assert.True(Helpers.waitFor(() => !answers(), 10));
                 Assert.True(Helpers.waitFor(answers, 30));
+
+                // stopped while the agent it started is gone and not yet started again
+                Helpers.run("pkill", "-9 -f " + dir + "/DOMAgent.exe", dir);
+                Helpers.run("kill", File.ReadAllText(Path.Combine(dir, "service.lock")).Trim(), dir);
+                Assert.True(service.WaitForExit(30000));
             }
             finally
             {
-                service.Kill();
+                if (!service.HasExited) service.Kill();
                 Helpers.run("pkill", "-9 -f " + dir + "/DOMAgent.exe", dir);
             }
         }
