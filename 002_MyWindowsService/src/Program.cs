@@ -49,7 +49,7 @@ namespace MyWindowsService
             System.IO.TextReader tr = new StreamReader(exe_path+"settings.ini");
             s = tr.ReadLine();
             writeLog(s);
-            result = s.Split('=');
+            result = s.Split(new char[] { '=' }, 2);
             url = result[1];
             if(result.Length > 2)
             {
@@ -82,6 +82,7 @@ namespace MyWindowsService
             writeLog(s);
             result = s.Split('=');
             scd_code = result[1];
+            tr.Close();
 
             // The parameters are appended with '&', so the configured url needs to carry a query
             // string already. The values are inserted as they are, without escaping.
@@ -112,8 +113,7 @@ namespace MyWindowsService
         {
             while (this.serviceStarted)
             {
-                // If the download fails, the sleep is skipped and the next request follows at
-                // once.
+                // If the download fails, the next request also follows after the timeframe.
                 string address = this.url;
 
                 try
@@ -152,6 +152,7 @@ namespace MyWindowsService
                         catch (Exception ex)
                         {
                             writeLog("Exception: client.DownloadString(address: " + address + ") / " + ex.Message);
+                            Thread.Sleep(new TimeSpan(0, 0, this.timeframe));
                         }
                     }
                 }
@@ -175,9 +176,12 @@ namespace MyWindowsService
             string t = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "::" + str;
             // Each call appends to that day's file under "output" next to the executable. The
             // folder must already exist, otherwise the StreamWriter throws.
-            StreamWriter wt = new StreamWriter(System.Windows.Forms.Application.StartupPath + "\\output\\" + DateTime.Now.ToString("yyyy-MM-dd") + ".log", true);
-            wt.WriteLine(t);
-            wt.Close();
+            lock (this)
+            {
+                StreamWriter wt = new StreamWriter(System.Windows.Forms.Application.StartupPath + "\\output\\" + DateTime.Now.ToString("yyyy-MM-dd") + ".log", true);
+                wt.WriteLine(t);
+                wt.Close();
+            }
             
         }
     }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -44,7 +45,7 @@ namespace DOMAgent.Tests
             {
                 string dir = Helpers.installFolder("MyWindowsService");
                 Directory.CreateDirectory(Path.Combine(dir, "output"));
-                File.WriteAllText(Path.Combine(dir, "settings.ini"), "url=" + stubs.agent + "?_action=FetchEvents\napi_url=" + stubs.apiUrl
+                File.WriteAllText(Path.Combine(dir, "settings.ini"), "url=" + stubs.agent + "?_controller=DOMController&_action=FetchEvents\napi_url=" + stubs.apiUrl
                     + "\ntimeframe=1\ncompany_name=Acme\nlocation_id=12\nscd_code=SCD1\n");
                 Helpers.run("ln", "-s /usr/lib/mono/4.5/mono-service.exe .", dir);
                 var service = Helpers.start("mono", "mono-service.exe -l:service.lock MyWindowsService.exe", dir);
@@ -55,6 +56,14 @@ namespace DOMAgent.Tests
                 Helpers.run("kill", File.ReadAllText(Path.Combine(dir, "service.lock")).Trim(), dir);
                 Assert.True(service.WaitForExit(20000));
                 Assert.Contains("Service Stopped", File.ReadAllText(log));
+
+                // an agent that does not answer is asked again after the timeframe, not at once
+                File.WriteAllText(Path.Combine(dir, "settings.ini"), File.ReadAllText(Path.Combine(dir, "settings.ini")).Replace(stubs.agent, "http://127.0.0.1:" + Helpers.freePort() + "/"));
+                service = Helpers.start("mono", "mono-service.exe -l:service.lock MyWindowsService.exe", dir);
+                Thread.Sleep(4000);
+                Helpers.run("kill", File.ReadAllText(Path.Combine(dir, "service.lock")).Trim(), dir);
+                Assert.True(service.WaitForExit(20000));
+                Assert.InRange(File.ReadAllLines(log).Count(l => l.Contains("ConnectFailure")), 1, 10);
             }
         }
     }
