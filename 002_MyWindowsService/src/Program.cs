@@ -49,11 +49,11 @@ namespace MyWindowsService
             System.IO.TextReader tr = new StreamReader(exe_path+"settings.ini");
             s = tr.ReadLine();
             writeLog(s);
-            result = s.Split(new char[] { '=' }, 2);
+            result = s.Split('=');
             url = result[1];
             if(result.Length > 2)
             {
-                url = url + "=" + result[2];
+                url = String.Join("=", result, 1, result.Length - 1);
             }
 
             s = tr.ReadLine();
