@@ -1,6 +1,7 @@
 // Stand-in for Windows' installutil, the installer host. Mono's installutil gives an installer no
-// Context and no /name=value parameters, and Mono's Installer runs no child installer, so 002's
-// installer (its ServiceName parameter, its ServiceInstaller's AfterInstall) cannot run there.
+// Context and no /name=value parameters, and Mono's Installer runs no child installer, so
+// MyWindowsService's installer (its ServiceName parameter, its ServiceInstaller's AfterInstall)
+// cannot run there.
 // This host runs each [RunInstaller] installer of the assembly and its child installers through
 // their BeforeInstall and AfterInstall steps, with a Context holding the parameters. It registers
 // nothing: there is no service control manager here (see ServiceController.cs).

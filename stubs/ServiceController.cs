@@ -1,7 +1,8 @@
 // Stand-in for the Windows service control manager's ServiceController, which Mono does not
 // implement on Linux. It keeps each service's state in a small file per name in a folder under the
 // temp path, so that every process sees the same state; a service it has no state for is Stopped.
-// It starts and stops nothing itself. Compiled into 002, 003 and 004 when not building on Windows.
+// It starts and stops nothing itself. Compiled into MyWindowsService, DOMUpdate and DOMAgentService
+// when not building on Windows.
 using System;
 using System.IO;
 
