@@ -156,10 +156,10 @@ namespace DOMAgent
                 }
 
                 bool isSecure = protocol == "https";
-                string root = AppDomain.CurrentDomain.BaseDirectory + "server.pfx";
+                string certificatePath = AppDomain.CurrentDomain.BaseDirectory + "server.pfx";
                 DOMAgentHttpServer httpServer = new DOMAgentHttpServer(Convert.ToInt32(port), isSecure);
                 if (isSecure)
-                    httpServer.serverCertificate = new X509Certificate2(root, System.Configuration.ConfigurationManager.AppSettings["certificatePassword"]);
+                    httpServer.serverCertificate = new X509Certificate2(certificatePath, System.Configuration.ConfigurationManager.AppSettings["certificatePassword"]);
                 Thread thread = new Thread(new ThreadStart(httpServer.listen));
                 thread.Start();
             } catch (Exception ex) {

@@ -395,9 +395,9 @@ namespace DOMAgent
                     TimeZone curTimeZone = TimeZone.CurrentTimeZone;
 
                     int hours = 2;
-                    int toto = 0;
-                    if (int.TryParse(parameters["timezoneOffset"], out toto)) {
-                        hours = toto / 3600;
+                    int offset = 0;
+                    if (int.TryParse(parameters["timezoneOffset"], out offset)) {
+                        hours = offset / 3600;
                     }
 
                     if (curTimeZone.IsDaylightSavingTime(DateTime.Now))
@@ -550,10 +550,10 @@ namespace DOMAgent
                     DateTime time = DateTime.Parse(e["when"].ToString());
                     TimeZone curTimeZone = TimeZone.CurrentTimeZone;
                     int hours = 2;
-                    int toto = 0;
-                    if (int.TryParse(parameters["timezoneOffset"], out toto))
+                    int offset = 0;
+                    if (int.TryParse(parameters["timezoneOffset"], out offset))
                     {
-                        hours = toto / 3600;
+                        hours = offset / 3600;
                     }
 
                     if (curTimeZone.IsDaylightSavingTime(DateTime.Now))
@@ -775,10 +775,10 @@ namespace DOMAgent
                     responseAPI = client.DownloadString(eventParametersRequest);
                 }
 
-                string[] separator = responseAPI.Split(new string[] { "<||>" }, StringSplitOptions.None);
+                string[] responseParts = responseAPI.Split(new string[] { "<||>" }, StringSplitOptions.None);
 
-                JObject userParameters = JObject.Parse(separator[0]);
-                string devicesParametersRequest = separator[1];
+                JObject userParameters = JObject.Parse(responseParts[0]);
+                string devicesParametersRequest = responseParts[1];
                 string[] eventParametersList = devicesParametersRequest.Split(new string[] { "||" }, StringSplitOptions.None);
 
                 foreach (string eventParameters in eventParametersList)
@@ -797,11 +797,11 @@ namespace DOMAgent
                     parameters["from"] = "";
                     parameters["count"] = "";
 
-                    string lastEventId = "";
+                    string newestSequence = "";
                     JArray respEventsFromLastCall = JArray.Parse(this.DOMService.getEvents(parameters));
                     foreach (JToken m in respEventsFromLastCall.Children())
                     {
-                        lastEventId = m["sequence"].ToString();
+                        newestSequence = m["sequence"].ToString();
                     }
 
                     parameters["sequence"] = parameters["last_event_sequence"];
@@ -812,10 +812,10 @@ namespace DOMAgent
 
                     if (respEventsFromLastCall2.Count() == 0)
                     {
-                        if (lastEventId != "" && lastEventId != parameters["last_event_sequence"])
+                        if (newestSequence != "" && newestSequence != parameters["last_event_sequence"])
                         {
 
-                            for (int u = int.Parse(parameters["last_event_sequence"]) + 1; u <= int.Parse(lastEventId); u++)
+                            for (int u = int.Parse(parameters["last_event_sequence"]) + 1; u <= int.Parse(newestSequence); u++)
                             {
 
                                 parameters["sequence"] = u.ToString();
@@ -835,9 +835,9 @@ namespace DOMAgent
                     {
                         string logs = "";
                         string lastEventSequence = "";
-                        string lastEventId2 = "";
+                        string lastEventId = "";
                         string getLogsResult;
-                        logs = getLogs(respEventsFromLastCall2, parameters, userParameters, out lastEventSequence, out lastEventId2, out getLogsResult);
+                        logs = getLogs(respEventsFromLastCall2, parameters, userParameters, out lastEventSequence, out lastEventId, out getLogsResult);
 
                         string encryptedLastEvents = MD5(logs);
 
@@ -851,12 +851,12 @@ namespace DOMAgent
 
 
                         // Save the last event information on the server
-                        encryptedLastEvents = MD5(lastEventSequence + lastEventId2);
+                        encryptedLastEvents = MD5(lastEventSequence + lastEventId);
 
                         url = parameters["api_url"] + "savelasteventsinfodom.php?location_id=" + hashedLocation + "&serial_number=" + MD5(parameters["DID"]) + "&extra_p=" + encryptedLastEvents + "&p=" + hashedCompanyName + "&v_exe=&v=";
                         NameValueCollection lastEventsNV = new NameValueCollection();
                         lastEventsNV["last_event_sequence"] = lastEventSequence;
-                        lastEventsNV["last_event_id"] = lastEventId2;
+                        lastEventsNV["last_event_id"] = lastEventId;
 
                         response = this.DOMService.httpPost(url, lastEventsNV);
                         refuzResponse += "\n\r" + getLogsResult;
@@ -921,10 +921,10 @@ namespace DOMAgent
                 DateTime time = DateTime.Parse(evt["when"].ToString());
                 TimeZone curTimeZone = TimeZone.CurrentTimeZone;
                 int hours = 2;
-                int toto = 0;
-                if (int.TryParse(parameters["timezone_offset"], out toto))
+                int offset = 0;
+                if (int.TryParse(parameters["timezone_offset"], out offset))
                 {
-                    hours = toto / 3600;
+                    hours = offset / 3600;
                 }
 
                 if (curTimeZone.IsDaylightSavingTime(DateTime.Now))

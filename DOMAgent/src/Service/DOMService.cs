@@ -341,21 +341,21 @@ namespace DOMAgent.Service
                 {"activation", 0},
                 {"id", 0}
             };
-            string[] DarrSp = parameters["tsDetails"].Split('|');
+            string[] daySchedules = parameters["tsDetails"].Split('|');
             parameters = new NameValueCollection();
-            foreach (var itemDay in DarrSp)
+            foreach (var itemDay in daySchedules)
             {
-                var DarrN = itemDay.Split('^');
-                string[] paramsItems = DarrN[1].Split(',');
-                string ds_id = DarrN[2]; 
+                var dayDetails = itemDay.Split('^');
+                string[] paramsItems = dayDetails[1].Split(',');
+                string ds_id = dayDetails[2]; 
                 string[][] timespansOn = new string[paramsItems.Length][];
                 int ts = 0;
                 foreach (var itemP in paramsItems)
                 {
                     
-                    var DarrNP = itemP.Split('-');
-                    string start_h = DateTime.ParseExact(DarrNP[0], "H:m", CultureInfo.InvariantCulture).ToString("HH:mm");                    
-                    string up_h = DateTime.ParseExact(DarrNP[1], "H:m", CultureInfo.InvariantCulture).ToString("HH:mm");
+                    var timespan = itemP.Split('-');
+                    string start_h = DateTime.ParseExact(timespan[0], "H:m", CultureInfo.InvariantCulture).ToString("HH:mm");                    
+                    string up_h = DateTime.ParseExact(timespan[1], "H:m", CultureInfo.InvariantCulture).ToString("HH:mm");
                     start_h = (start_h == "23:59") ? "24:00" : start_h;
                     up_h = (up_h == "23:59") ? "24:00" : up_h;
                     string[] timespansOnItem = new string[2]{
@@ -374,7 +374,7 @@ namespace DOMAgent.Service
                 string paths = "day-schedule/" + ds_id;
 
                 url += call(paths, parameters, objectStrP, "POST");
-                data.Add(dayList[int.Parse(DarrN[0])], int.Parse(ds_id));
+                data.Add(dayList[int.Parse(dayDetails[0])], int.Parse(ds_id));
 
             }
             data.Add("holiday-1", 0);
@@ -396,19 +396,19 @@ namespace DOMAgent.Service
            string deviceslist = parameters["deviceslist"];
 
            string[] itemSt, itemEd;
-           DateTime itemStdateInt, itemEddateInt;
+           DateTime startDate, endDate;
            if (parameters["sd"].IndexOf('/') < 0)
            {
                itemSt = parameters["sd"].Split('-');
                itemEd = parameters["ed"].Split('-');
-               itemStdateInt = new DateTime(int.Parse(itemSt[0]), int.Parse(itemSt[1]), int.Parse(itemSt[2]));
-               itemEddateInt = new DateTime(int.Parse(itemEd[0]), int.Parse(itemEd[1]), int.Parse(itemEd[2]));
+               startDate = new DateTime(int.Parse(itemSt[0]), int.Parse(itemSt[1]), int.Parse(itemSt[2]));
+               endDate = new DateTime(int.Parse(itemEd[0]), int.Parse(itemEd[1]), int.Parse(itemEd[2]));
            } else
            {
                itemSt = parameters["sd"].Split('/');
                itemEd = parameters["ed"].Split('/');
-               itemStdateInt = new DateTime(int.Parse(itemSt[2]), int.Parse(itemSt[1]), int.Parse(itemSt[0]));
-               itemEddateInt = new DateTime(int.Parse(itemEd[2]), int.Parse(itemEd[1]), int.Parse(itemEd[0]));
+               startDate = new DateTime(int.Parse(itemSt[2]), int.Parse(itemSt[1]), int.Parse(itemSt[0]));
+               endDate = new DateTime(int.Parse(itemEd[2]), int.Parse(itemEd[1]), int.Parse(itemEd[0]));
            }
            string[] cardCustomArr = parameters["cardCustom"].Split(new string[] { "***" }, StringSplitOptions.None);
            string accessGroup = parameters["accessGroup"];
@@ -424,8 +424,8 @@ namespace DOMAgent.Service
            Dictionary<string, string> tagPermissionsArray = new Dictionary<string, string> {
                 {"tag-id", tagPermissionID},
                 {"auth-mode", tagPermissionAuthmode},
-                {"from", itemStdateInt.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'")},
-                {"to", itemEddateInt.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'")},
+                {"from", startDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'")},
+                {"to", endDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'")},
                 {"week-schedule", accessGroup},
                 {"role", "normal"},
                 {"readers", "control-unit"}
@@ -589,17 +589,17 @@ namespace DOMAgent.Service
 
         public string httpPost(string url = "", NameValueCollection parameters = null)
         {
-            string replacement = "";
+            string response = "";
             NameValueCollection input = HttpUtility.ParseQueryString(string.Empty);
             input.Add(parameters);
-            string slot = input.ToString();
+            string postData = input.ToString();
             using (var wb = new WebClient())
             {
 
                 wb.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                replacement = wb.UploadString(url, slot);
+                response = wb.UploadString(url, postData);
             }
-            return replacement;
+            return response;
         }
     }
 }
