@@ -33,8 +33,8 @@ namespace DOMAgent.Service
             parameters = new NameValueCollection();
             parameters["with-state"] = "";
             parameters["with-details"] = "";
-            string url = call(entryPoint, parameters);
-            return url;
+            string response = call(entryPoint, parameters);
+            return response;
         }
 
         public string getDevices(NameValueCollection parameters)
@@ -43,21 +43,21 @@ namespace DOMAgent.Service
             parameters = new NameValueCollection();
             parameters["with-state"] = "";
             parameters["with-details"] = "";
-            string url = call(entryPoint, parameters);
-            return url;
+            string response = call(entryPoint, parameters);
+            return response;
         }
 
         public string getDomboxInfo(NameValueCollection parameters)
         {
             string entryPoint = "dombox/info";
             parameters = new NameValueCollection();
-            string url = call(entryPoint, parameters);
-            return url;
+            string response = call(entryPoint, parameters);
+            return response;
         }
 
         public string saveDatetime(NameValueCollection parameters)
         {
-            string url = "";
+            string response = "";
             string entryPoint = "dombox/datetime";
 
             DateTime serverTime = Convert.ToDateTime(parameters["theTime"]);
@@ -68,64 +68,64 @@ namespace DOMAgent.Service
                 {"datetime", serverTime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'")}
             };
             string objectJson = new JavaScriptSerializer().Serialize(data);
-            url = call(entryPoint, parameters, objectJson, "POST");
-            return url;
+            response = call(entryPoint, parameters, objectJson, "POST");
+            return response;
         }
 
         public string getTags(NameValueCollection parameters)
         {
             string entryPoint = "device/" + parameters["DID"] + "/tags";
             parameters = new NameValueCollection();
-            string url = call(entryPoint, parameters);
-            return url;
+            string response = call(entryPoint, parameters);
+            return response;
         }
 
         public string getTag(NameValueCollection parameters)
         {
             string entryPoint = "device/" + parameters["DID"] + "/tag/" + parameters["tp-id"];
             parameters = new NameValueCollection();
-            string url = call(entryPoint, parameters);
-            return url;
+            string response = call(entryPoint, parameters);
+            return response;
         }
 
         public string getWeekSchedules(NameValueCollection parameters)
         {
             string entryPoint = "week-schedules";
             parameters = new NameValueCollection();
-            string url = call(entryPoint, parameters);
-            return url;
+            string response = call(entryPoint, parameters);
+            return response;
         }
 
         public string saveWeekSchedule(NameValueCollection parameters, String objectJson)
         {
             string entryPoint = "week-schedule/" + parameters["s-id"];
             parameters = new NameValueCollection();
-            string url = call(entryPoint, parameters, objectJson, "POST");
-            return url;
+            string response = call(entryPoint, parameters, objectJson, "POST");
+            return response;
         }
 
         public string getDaySchedules(NameValueCollection parameters)
         {
             string entryPoint = "day-schedules";
             parameters = new NameValueCollection();
-            string url = call(entryPoint, parameters);
-            return url;
+            string response = call(entryPoint, parameters);
+            return response;
         }
 
         public string saveDaySchedule(NameValueCollection parameters, String objectJson)
         {
             string entryPoint = "day-schedule/" + parameters["s-id"];
             parameters = new NameValueCollection();
-            string url = call(entryPoint, parameters, objectJson, "POST");
-            return url;
+            string response = call(entryPoint, parameters, objectJson, "POST");
+            return response;
         }
 
         public string saveTag(NameValueCollection parameters, String objectJSON)
         {
             string entryPoint = "device/" + parameters["DID"] + "/tag/" + parameters["tp-id"];
             parameters = new NameValueCollection();
-            string url = call(entryPoint, parameters, objectJSON, "POST");
-            return url;
+            string response = call(entryPoint, parameters, objectJSON, "POST");
+            return response;
         }
 
         public string getEvents(NameValueCollection parameters)
@@ -147,21 +147,21 @@ namespace DOMAgent.Service
             {
                 get_parameters["from"] = parameters["from"];
             }
-            string url = call(entryPoint, get_parameters);
-            return url;
+            string response = call(entryPoint, get_parameters);
+            return response;
         }
 
         public string getLastEvent(NameValueCollection parameters)
         {
             string entryPoint = "device/" + parameters["DID"] + "/events";
             parameters = new NameValueCollection();
-            string url = call(entryPoint, parameters);
-            return url;
+            string response = call(entryPoint, parameters);
+            return response;
         }
 
         public string deleteTags(NameValueCollection parameters)
         {
-            string url = "";
+            string response = "";
             string objectPOST = "{}";
 
             //Prepare to delete Tag by Tag
@@ -181,7 +181,7 @@ namespace DOMAgent.Service
                     {
                         if (child2.Name == "tag-id" && (string)child2.Value != "")
                         {
-                            url += saveTag(parameters, objectPOST);
+                            response += saveTag(parameters, objectPOST);
                         }
                     }
                     tagCounter++;
@@ -191,31 +191,31 @@ namespace DOMAgent.Service
                 return "ERROR : Cannot delete Tags from " + parameters["DID"] + ": " + e.Message;
             }
 
-            return url;
+            return response;
 
         }
 
         public string deleteTags_NEW(NameValueCollection parameters)
         {
-            string url = "";
+            string response = "";
             string objectPOST = "{}";
 
             try
             {
                 string entryPoint = "device/" + parameters["DID"] + "/tags";
                 parameters = new NameValueCollection();
-                url = call(entryPoint, parameters, objectPOST, "DELETE");
+                response = call(entryPoint, parameters, objectPOST, "DELETE");
             }
             catch (Exception e)
             {
                 return "ERROR : Cannot delete Tags from " + parameters["DID"] + ": " + e.Message;
             }
-            return url;
+            return response;
         }
 
         public string deleteTag(NameValueCollection parameters)
         {
-            string url = "";
+            string response = "";
             string objectPOST = "{}";
 
             try
@@ -231,41 +231,41 @@ namespace DOMAgent.Service
                     return "ERROR : Cannot delete User " + parameters["user_id"] + ": Tag ID must be between 0 and 4999";
                 }
 
-                url = saveTag(parameters, objectPOST);
+                response = saveTag(parameters, objectPOST);
                 
             }
             catch (Exception e)
             {
                 return "ERROR : Cannot delete User " + parameters["user_id"] + ": " + e.Message;
             }
-            return url;
+            return response;
         }
 
         public string deleteTimeSchedules_NEW(NameValueCollection parameters)
         {
-            string url = "";
+            string response = "";
             string objectPOST = "{}";
 
             try
             {
                 string entryPoint = "day-schedules";
                 parameters = new NameValueCollection();
-                url = call(entryPoint, parameters, objectPOST, "DELETE");
+                response = call(entryPoint, parameters, objectPOST, "DELETE");
 
                 entryPoint = "week-schedules";
-                url += call(entryPoint, parameters, objectPOST, "DELETE");
+                response += call(entryPoint, parameters, objectPOST, "DELETE");
             }
             catch (Exception e)
             {
                 return "ERROR : Cannot delete Tags from " + parameters["DID"] + ": " + e.Message;
             }
 
-            return url;
+            return response;
         }
 
         public string deleteTimeSchedules(NameValueCollection parameters)
         {
-            string url = "";
+            string response = "";
             string schedulesJSON = getDaySchedules(parameters);
             string weekschedulesJSON = getWeekSchedules(parameters);
 
@@ -275,22 +275,22 @@ namespace DOMAgent.Service
                 JArray weekschedules = JArray.Parse(weekschedulesJSON);
 
                 //day
-                url += deleteSchedules_DEPRECATED(parameters, schedules, "saveDaySchedule");
+                response += deleteSchedules_DEPRECATED(parameters, schedules, "saveDaySchedule");
 
                 //week
-                url += deleteSchedules_DEPRECATED(parameters, weekschedules, "saveWeekSchedule");
+                response += deleteSchedules_DEPRECATED(parameters, weekschedules, "saveWeekSchedule");
             }
             catch (Exception e)
             {
                 return "ERROR : Cannot delete time schedules from " + parameters["DID"] + ": " + e.Message;
             }
 
-            return url;
+            return response;
         }
 
         private string deleteSchedules_DEPRECATED(NameValueCollection parameters, JArray schedules, string function)
         {
-            string url = "";
+            string response = "";
             string objectPOST = "{}";
 
             int scheduleCounter = 0;
@@ -314,10 +314,10 @@ namespace DOMAgent.Service
                     {
                         if (function == "saveDaySchedule")
                         {
-                            url += saveDaySchedule(parameters, objectPOST);
+                            response += saveDaySchedule(parameters, objectPOST);
                         } else
                         {
-                            url += saveWeekSchedule(parameters, objectPOST);
+                            response += saveWeekSchedule(parameters, objectPOST);
                         }
                         
                     }
@@ -325,13 +325,13 @@ namespace DOMAgent.Service
                 scheduleCounter++;
             }
 
-            return url;
+            return response;
         }
 
         //addWeeklySchedule set weekly schedule with only one day schedule per week
         public string addWeeklySchedule(NameValueCollection parameters)
         {
-            string url = "";
+            string response = "";
             
             string[] dayList = new string[] { "sun", "mon", "tue", "wed", "thu", "fri", "sat" };
             string wit_id= parameters["ts_id"];//id
@@ -373,7 +373,7 @@ namespace DOMAgent.Service
                 string objectStrP = new JavaScriptSerializer().Serialize(datadays);
                 string paths = "day-schedule/" + ds_id;
 
-                url += call(paths, parameters, objectStrP, "POST");
+                response += call(paths, parameters, objectStrP, "POST");
                 data.Add(dayList[int.Parse(dayDetails[0])], int.Parse(ds_id));
 
             }
@@ -385,13 +385,13 @@ namespace DOMAgent.Service
             objectStr = objectStr.Replace("\"activation\":0", "\"activation\":\"per-day\"");
 
             string path = "week-schedule/" + wit_id;
-            url += call(path, parameters, objectStr, "POST");
-            return url;
+            response += call(path, parameters, objectStr, "POST");
+            return response;
         }
 
         public string addTagPermission(NameValueCollection parameters)
         {
-            string url = "";
+            string response = "";
 
            string deviceslist = parameters["deviceslist"];
 
@@ -440,9 +440,9 @@ namespace DOMAgent.Service
             {
                 tagPermissionJSON = "{}";
             }
-           url += saveTag(parameters, tagPermissionJSON);
+           response += saveTag(parameters, tagPermissionJSON);
 
-           return url;
+           return response;
         }
 
         private string getTagId(string cardID, string cardCustom, string isDomCard, string cardTypeDom)
@@ -510,7 +510,7 @@ namespace DOMAgent.Service
 
         public string setName(NameValueCollection parameters)
         {
-            string url = "";
+            string response = "";
             string deviceList = parameters["DID"];
             Dictionary<string, string> data = new Dictionary<string, string> {
                 {"tps-name", parameters["name"]},
@@ -521,14 +521,14 @@ namespace DOMAgent.Service
             {
                 string entryPoint = "device/" + deviceList + "/custom-data";
                 parameters = new NameValueCollection();
-                url = call(entryPoint, parameters, objectStr, "POST");
+                response = call(entryPoint, parameters, objectStr, "POST");
             }
             catch (Exception e)
             {
                 return "ERROR : Cannot set name for " + deviceList + ": " + e.Message;
             }
 
-            return url;
+            return response;
         }
 
         public string wakeUp(string DID)
