@@ -201,7 +201,7 @@ namespace DOMAgent
                 proc1.WindowStyle = ProcessWindowStyle.Normal;
                 proc1.Arguments = "";
 
-                Process p = Process.Start(proc1);
+                Process.Start(proc1);
             }
             catch (Exception ex)
             {

@@ -95,7 +95,7 @@ namespace DOMAgent
                     {
                         if (prop.Name == "tag-id" && (string)prop.Value != "")
                         {
-                            userIndex = Convert.ToInt64(crt) / 10;
+                            userIndex = crt / 10;
                             if (t.Contains(userIndex.ToString()))
                             {
                                 continue;
@@ -213,9 +213,7 @@ namespace DOMAgent
                 }
 
 
-                string tpid = parameters["userID"];
-
-                parameters["tp-id"] = tpid;
+                parameters["tp-id"] = parameters["userID"];
 
 
                 string userResponse = this.DOMService.getTag(parameters);  // GET USER BY ID
@@ -659,7 +657,6 @@ namespace DOMAgent
                 string response2 = this.DOMService.getDevices(parameters);
 
                 JArray DomboxesInfo = JArray.Parse(response2);
-                int i = 0;
                 foreach (var item in DomboxesInfo)
                 {
                     result += result != "" ? "|" : "";
@@ -667,7 +664,6 @@ namespace DOMAgent
                     result += "^^" + (item["details"] != null ? item["details"]["network-ip"] : "");
                     result += "^^" + item["id"];
                     result += "^^" + (item["parent-id"].ToString() == "" ? DomboxID : item["parent-id"]);
-                    i++;
                 }
             }
             catch (Exception e)
@@ -744,7 +740,7 @@ namespace DOMAgent
 
         private string ErrorMessage(int result, string details)
         {
-            return (result == 0 ? "" : "ERROR ["+ Convert.ToString(result) + "]: ")+ details;
+            return (result == 0 ? "" : "ERROR ["+ result + "]: ")+ details;
         }
 
 
@@ -847,7 +843,7 @@ namespace DOMAgent
                         NameValueCollection deviceNV = new NameValueCollection();
                         deviceNV["logs"] = logs;
                         deviceNV["device"] = serialNumberRequest;
-                        var response = this.DOMService.httpPost(url, deviceNV);
+                        this.DOMService.httpPost(url, deviceNV);
 
 
                         // Save the last event information on the server
@@ -858,7 +854,7 @@ namespace DOMAgent
                         lastEventsNV["last_event_sequence"] = lastEventSequence;
                         lastEventsNV["last_event_id"] = lastEventId;
 
-                        response = this.DOMService.httpPost(url, lastEventsNV);
+                        this.DOMService.httpPost(url, lastEventsNV);
                         refuzResponse += "\n\r" + getLogsResult;
                     }
                     else

@@ -125,7 +125,7 @@ namespace DOMUpdate
                     // The following arguments are passed to the executable
                     startInfo.Arguments = "";
 
-                    Process exeProcess = Process.Start(startInfo);
+                    Process.Start(startInfo);
                     System.Environment.Exit(1);
                 }
                 else
@@ -337,7 +337,7 @@ namespace DOMUpdate
                     int retries = serviceRetries;
                     while ((retries > 0) && (sc.Status != ServiceControllerStatus.Running))
                     {
-                        Thread.Sleep(2000);
+                        Thread.Sleep(sleepTimeout);
                         sc.Refresh();
                         retries--;
                     }
@@ -373,7 +373,7 @@ namespace DOMUpdate
                     // The following arguments are passed to the executable
                     startInfo.Arguments = "";
 
-                    Process exeProcess = Process.Start(startInfo);
+                    Process.Start(startInfo);
                     Program.logMe("Restarted DOMAgent");
                 }
                 return true;
@@ -407,7 +407,7 @@ namespace DOMUpdate
                         // The following arguments are passed to the executable
                         startInfo.Arguments = "";
 
-                        Process exeProcess = Process.Start(startInfo);
+                        Process.Start(startInfo);
                         Program.logMe("Restarted DOMAgentServiceClient");
                     }
                 }

@@ -478,8 +478,7 @@ namespace DOMAgent.Service
             string code_str = "0";
             string result = "";
 
-            string tagid = tagId;
-            string[] dataCustomArr = tagid.Split('.');
+            string[] dataCustomArr = tagId.Split('.');
             if (dataCustomArr[0] == "09" || dataCustomArr[0] == "0A")
             {
                 value_str = dataCustomArr[1].Substring(0, 8);
@@ -537,7 +536,7 @@ namespace DOMAgent.Service
             NameValueCollection parameters = new NameValueCollection();
             parameters["wakeup"] = "";
             string objectStr = "{}";
-            string urlWU = call(entryPoint, parameters, objectStr, "POST");
+            call(entryPoint, parameters, objectStr, "POST");
             return "";//no need to return anything because it doesn't display anything
         }
 
